@@ -387,7 +387,7 @@ public partial class App : Application
             var services = new ServiceCollection();
             // The override URL makes every repository and service in this local container use the
             // temporary file.
-            services.AddDesktopSmartCalendarCore(overrideDatabaseUrl: tempDbUrl);
+            services.AddDesktopSmartCalendarCore(customDatabasePath: tempDbUrl);
 
             // This provider lives only inside this method and is disposed when the try block ends.
             // It is separate from _serviceProvider.
@@ -604,7 +604,7 @@ public partial class App : Application
 
             // [TASK_CALENDAR_PRINT_002] 월별 캘린더 인쇄 미리보기 — PrintDialog/PageMediaSize 없이 가상 A4 가로(297x210mm, 1122.52x793.7dip @96dpi) FrameworkElement 만 직접 구성·렌더합니다.
             // 스냅샷 1회에 "실제 물리 프린터 출력"이 유발되지 않도록 WPF Measure/Arrange/UpdateLayout 경로만 사용합니다. 일반 화면 보기(150dpi) + 고해상도 영수증/보고서(300dpi) 이중 캡처.
-            FrameworkElement printPreview = printService.BuildPrintableVisual(mainVm.BuildPrintModel(), widthDip: 1122.52, heightDip: 793.7);
+            FrameworkElement printPreview = printService.BuildPrintableVisual(mainVm.BuildPrintModel(), pageWidth: 1122.52, pageHeight: 793.7);
             // The element is not placed in any window, so Measure and Arrange must be called by
             // hand. Without them its size stays zero and the bitmap would come out blank. Width is
             // 297 mm ÷ 25.4 × 96 ≈ 1122.52 DIP and height is 210 mm ÷ 25.4 × 96 ≈ 793.70 DIP.

@@ -10,7 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DesktopSmartCalendar.Data;
 using DesktopSmartCalendar.Data.Repositories;
-using DesktopSmartCalendar.Models;
+using DesktopSmartCalendar.Domain.Models;
 using DesktopSmartCalendar.Services;
 using DesktopSmartCalendar.ViewModels;
 using DesktopSmartCalendar.Views;

@@ -501,8 +501,8 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
                 return new BannerImageGenerationResult(
                     topFileName,
                     bottomFileName,
-                    Generated: true,
-                    Message: "✓ Gemini 이미지 모델로 테마 맞춤 상·하단 일러스트를 원본 비율 그대로 저장·연결했습니다.");
+                    UsedAiImageModel: true,
+                    SummaryMessage: "✓ Gemini 이미지 모델로 테마 맞춤 상·하단 일러스트를 원본 비율 그대로 저장·연결했습니다.");
             }
         }
 
@@ -514,8 +514,8 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
         return new BannerImageGenerationResult(
             topFileName,
             bottomFileName,
-            Generated: false,
-            Message: string.IsNullOrWhiteSpace(apiKey)
+            UsedAiImageModel: false,
+            SummaryMessage: string.IsNullOrWhiteSpace(apiKey)
                 ? "✓ 스킨 색상에 맞춘 상·하단 장식 배너 PNG를 생성해 연결했습니다. (원하는 그림 파일이 있으면 '찾기'로 교체 가능)"
                 : "✓ 이미지 모델 미지원/제한으로 스킨 색상 맞춤 상·하단 장식 배너 PNG를 생성했습니다. (원하는 그림 파일은 '찾기'로 바로 교체 가능)");
     }

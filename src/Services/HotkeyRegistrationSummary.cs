@@ -4,7 +4,7 @@
 using System.Net.Http;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
-using DesktopSmartCalendar.Models;
+using DesktopSmartCalendar.Domain.Models;
 
 namespace DesktopSmartCalendar.Services;
 

@@ -240,7 +240,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     public string AutoStartButtonText => IsAutoStartEnabled ? "자동실행 ON" : "자동실행";
 
-    public bool IsDesktopPinned => DesktopAttachMode is DesktopAttachMode.BehindDesktopIcons or DesktopAttachMode.AboveDesktopIcons;
+    public bool IsDesktopPinned => DesktopAttachMode is DesktopAttachMode.WorkerWAttached or DesktopAttachMode.BottomMostFallback;
 
     public string DesktopModeBadge => _desktopHostService.ModeDisplayLabel;
 

@@ -1,0 +1,7 @@
+namespace DesktopSmartCalendar.Data;
+
+public interface IDatabaseMigrator
+{
+    Task InitializeAsync(CancellationToken cancellationToken = default);
+    Task<DatabaseDiagnostics> GetDiagnosticsAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,7 @@
+namespace DesktopSmartCalendar.Data;
+
+public interface IDatabasePathProvider
+{
+    string DatabaseFilePath { get; }
+    void EnsureDirectoryExists();
+}
