@@ -456,7 +456,7 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
 
     /// <summary>
     /// Always yields two PNG file names in outputImagesDir and returns them without the folder.
-    /// Generated is true only when the API supplied both images. On every other path both files are
+    /// UsedAiImageModel is true only when the API supplied both images. On every other path both files are
     /// drawn procedurally, so callers always receive a usable pair.
     /// </summary>
     public async Task<BannerImageGenerationResult> GenerateHeaderFooterImagesAsync(
