@@ -10,12 +10,12 @@ namespace DesktopSmartCalendar.Services;
 public interface IGoogleAuthService
 {
     bool IsSignedIn { get; }
-    GoogleAccountInfo CurrentAccount { get; }
+    GoogleAccountInfo? CurrentAccount { get; }
     string CredentialsSourceLabel { get; }
 
-    event System.EventHandler<GoogleAccountInfo>? AuthStateChanged;
+    event System.EventHandler<GoogleAccountInfo?>? AuthStateChanged;
 
-    Task<GoogleAccountInfo> InitializeAsync(CancellationToken cancellationToken = default);
+    Task<GoogleAccountInfo?> InitializeAsync(CancellationToken cancellationToken = default);
     Task<GoogleAccountInfo> SignInInteractiveAsync(CancellationToken cancellationToken = default);
     Task<string> GetValidAccessTokenAsync(CancellationToken cancellationToken = default);
     Task SignOutAsync(CancellationToken cancellationToken = default);
