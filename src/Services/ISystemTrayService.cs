@@ -38,7 +38,7 @@ public interface ISystemTrayService : IDisposable
     /// current choice.
     /// </summary>
     void RefreshThemeMenu(string activeThemeKey, string activeAccentHex);
-    void UpdateGoogleAccountState(GoogleAccountInfo account);
+    void UpdateGoogleAccountState(GoogleAccountInfo? account);
     /// <summary>
     /// Shows a tray notification with the given title and message.
     /// </summary>
