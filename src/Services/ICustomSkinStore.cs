@@ -23,12 +23,12 @@ public interface ICustomSkinStore
     string SaveClipboardImage(System.Windows.Media.Imaging.BitmapSource image, string preferredPrefix, bool isTopBanner = true);
     string ImportFullBackgroundImageFile(string sourceFilePath);
     string SaveClipboardFullBackgroundImage(System.Windows.Media.Imaging.BitmapSource image, string preferredPrefix);
-    string ResolveSafeImagePath(string fileName);
+    string? ResolveSafeImagePath(string? fileName);
     /// <summary>
-    /// The result is nullable, so callers must check for null before using the theme or the
-    /// normalized document.
+    /// Throws with a message for the user when the JSON is invalid, so callers use the theme and
+    /// the normalized document without a null check.
     /// </summary>
-    ThemeDefinition? ParseAndValidateJson(string rawJson, out SkinJsonDocument? normalizedDocument);
+    ThemeDefinition ParseAndValidateJson(string rawJson, out SkinJsonDocument normalizedDocument);
     ThemeDefinition SaveSkinJson(string rawJson, out string savedFilePath);
     string SerializeSkinDocument(SkinJsonDocument document);
 }

@@ -25,10 +25,9 @@ public interface IThemeService
 
     ThemeDefinition GetDefinition(AppThemeId themeId);
     /// <summary>
-    /// The result is nullable because a key may match no theme; GetDefinition by enum returns a
-    /// non-nullable definition.
+    /// A null or unknown key gives the DarkGlass definition, so the result is never null.
     /// </summary>
-    ThemeDefinition? GetDefinitionByKey(string themeKey);
+    ThemeDefinition GetDefinitionByKey(string? themeKey);
     /// <summary>
     /// Reads the custom skins again, so CustomThemes reflects skin files added or edited since they
     /// were last loaded.

@@ -144,15 +144,15 @@ public sealed class SkinJsonDocument
 
     /// <summary>배경 이미지 파일명(.jpg/.png). 빈값이면 그라디언트 폴백이 사용된다.</summary>
     [JsonPropertyName("backgroundImageFileName")]
-    public string BackgroundImageFileName { get; set; }
+    public string? BackgroundImageFileName { get; set; }
 
     /// <summary>상단 보조 이미지(헤더 영역) 파일명. 빈값이면 그라디언트 폴백.</summary>
     [JsonPropertyName("topImageFileName")]
-    public string TopImageFileName { get; set; }
+    public string? TopImageFileName { get; set; }
 
     /// <summary>하단 보조 이미지(푸터 영역) 파일명. 빈값이면 그라디언트 폴백.</summary>
     [JsonPropertyName("bottomImageFileName")]
-    public string BottomImageFileName { get; set; }
+    public string? BottomImageFileName { get; set; }
 
     /// <summary>배경 이미지 불투명도(기본 0.9).</summary>
     [JsonPropertyName("backgroundImageOpacity")]
