@@ -1,14 +1,39 @@
+/*
+ * Keeps the privacy blur flag shared by the calendar and the sticky notes, and raises
+ * PrivacyModeChanged with the new flag only when it actually changes.
+ */
 using System;
 
 namespace DesktopSmartCalendar.Services;
 
-// PLACEHOLDER: to be replaced by the real implementation.
 public sealed class PrivacyModeService : IPrivacyModeService
 {
     public PrivacyModeService() { }
 
-    public bool IsPrivacyBlurEnabled => throw new NotImplementedException();
+    public bool IsPrivacyBlurEnabled { get; private set; }
+
     public event EventHandler<bool>? PrivacyModeChanged;
-    public void SetPrivacyBlur(bool enabled) => throw new NotImplementedException();
-    public bool TogglePrivacyBlur() => throw new NotImplementedException();
+
+    /// <summary>
+    /// Setting the value it already has raises nothing.
+    /// </summary>
+    public void SetPrivacyBlur(bool enabled)
+    {
+        if (IsPrivacyBlurEnabled == enabled)
+        {
+            return;
+        }
+
+        IsPrivacyBlurEnabled = enabled;
+        PrivacyModeChanged?.Invoke(this, enabled);
+    }
+
+    /// <summary>
+    /// Returns the new flag.
+    /// </summary>
+    public bool TogglePrivacyBlur()
+    {
+        SetPrivacyBlur(!IsPrivacyBlurEnabled);
+        return IsPrivacyBlurEnabled;
+    }
 }
