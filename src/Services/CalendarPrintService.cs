@@ -107,8 +107,7 @@ public sealed class CalendarPrintService : ICalendarPrintService
 
         page.Children.Add(weekdayRow);
 
-        var weekCount = Math.Max(1, model.Weeks.Count);
-        var rowHeight = (pageHeight - (2 * PageMargin) - TitleHeight - WeekdayHeaderHeight) / weekCount;
+        var rowHeight = (pageHeight - (2 * PageMargin) - TitleHeight - WeekdayHeaderHeight) / model.Weeks.Count;
         for (var row = 0; row < model.Weeks.Count; row++)
         {
             page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(rowHeight) });
@@ -150,7 +149,7 @@ public sealed class CalendarPrintService : ICalendarPrintService
     /// </summary>
     private static Grid BuildWeekRow(CalendarWeekViewModel week, double rowHeight)
     {
-        var laneCount = week.VisibleSpanBars.Count == 0 ? 0 : week.VisibleSpanBars.Max(b => b.LaneIndex) + 1;
+        var laneCount = week.VisibleLaneCount;
         var grid = CreateSevenColumnGrid();
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(CellHeaderHeight) });
         for (var lane = 0; lane < laneCount; lane++)
@@ -163,7 +162,7 @@ public sealed class CalendarPrintService : ICalendarPrintService
         var itemCapacity = Math.Max(1, (int)((rowHeight - CellHeaderHeight - (laneCount * (BarHeight + 2)) - 4) / ItemLineHeight));
         var barItemIds = week.VisibleSpanBars.Select(b => b.ItemId).ToHashSet(StringComparer.Ordinal);
 
-        for (var col = 0; col < week.Days.Count && col < 7; col++)
+        for (var col = 0; col < week.Days.Count; col++)
         {
             var day = week.Days[col];
             var cellBorder = new Border
@@ -206,7 +205,7 @@ public sealed class CalendarPrintService : ICalendarPrintService
             };
             Grid.SetRow(barBorder, bar.LaneIndex + 1);
             Grid.SetColumn(barBorder, bar.StartColumn);
-            Grid.SetColumnSpan(barBorder, Math.Max(1, bar.ColumnSpan));
+            Grid.SetColumnSpan(barBorder, bar.ColumnSpan);
             grid.Children.Add(barBorder);
         }
 
