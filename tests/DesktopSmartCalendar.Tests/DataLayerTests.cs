@@ -57,6 +57,9 @@ public class DataLayerTests
         await repo.UpdateAsync(local);
         Assert.Equal(SyncStatus.PendingUpload, (await repo.GetByIdAsync(synced.Id))!.SyncStatus);
         Assert.Equal(SyncStatus.LocalOnly, (await repo.GetByIdAsync(local.Id))!.SyncStatus);
+        Assert.True(await repo.SetTodoCompletedAsync(local.Id, true));
+        var ticked = (await repo.GetByIdAsync(local.Id))!;
+        Assert.Equal((true, SyncStatus.LocalOnly), (ticked.IsCompleted && ticked.CompletedAt is not null, ticked.SyncStatus));
 
         await repo.MarkSyncedAsync(synced.Id, "ev1", "etag1", DateTime.UtcNow);
         Assert.True(await repo.SoftDeleteAsync(synced.Id));
