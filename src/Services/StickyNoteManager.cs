@@ -152,7 +152,11 @@ public sealed class StickyNoteManager : IStickyNoteManager
     private void OpenWindow(StickyNote note)
     {
         var viewModel = new StickyNoteViewModel(note, _repository, _privacyModeService);
-        viewModel.ApplyThemePalette(_themeService.CurrentTheme);
+        // A note whose colour was picked from the presets opens in that colour; others follow the theme.
+        if (!StickyNoteViewModel.ColorPresets.Any(p => p.BodyHex.Equals(viewModel.ColorHex, StringComparison.OrdinalIgnoreCase)))
+        {
+            viewModel.ApplyThemePalette(_themeService.CurrentTheme);
+        }
 
         var window = new StickyNoteWindow(viewModel, _monitorPlacementService, GetOtherNoteBounds);
         // A delete closes the window too, so this one handler covers deletes and closes.

@@ -1,6 +1,6 @@
-using System.Text.Json;
 using DesktopSmartCalendar.Services;
 using DesktopSmartCalendar.Stubs;
+using DesktopSmartCalendar.ViewModels;
 using Xunit;
 
 namespace DesktopSmartCalendar.Tests;
@@ -10,26 +10,35 @@ public class GeminiSkinGeneratorTests
     private const string Key = "stand-in-key";
 
     [Fact]
-    public async Task Generated_skin_json_validates_and_saves_as_custom_theme_named_after_concept()
+    public async Task Generated_skin_is_validated_saved_and_applied_through_the_generator_view_model()
     {
-        var service = new GeminiSkinGeneratorService(new HttpClient(new GeminiStandInHandler(Key)));
         var skinsDir = Path.Combine(Path.GetTempPath(), "dsc-skins-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var json = await service.GenerateSkinJsonAsync($"  {Key} ", "  새벽 바다 등대, 짙은 남색과 노란 불빛 ", "gemini-2.5-flash");
-
-            using (var generated = JsonDocument.Parse(json))
-                Assert.Equal("새벽 바다 등대", generated.RootElement.GetProperty("name").GetString());
-
+            // Built as App.OpenAiSkinGeneratorWindow builds it.
             var store = new CustomSkinStore(skinsDir);
-            var parsed = store.ParseAndValidateJson(json, out var normalized);
-            Assert.Equal("새벽 바다 등대", parsed!.DisplayName);
-            Assert.NotNull(normalized);
+            var themeService = new ThemeService(store);
+            string? appliedKey = null;
+            var viewModel = new AiSkinGeneratorViewModel(
+                new GeminiSkinGeneratorService(new HttpClient(new GeminiStandInHandler(Key))),
+                new InMemorySecureStorage(), store, themeService,
+                key => Task.FromResult(appliedKey = key));
+            await viewModel.InitializeAsync();
 
-            var saved = store.SaveSkinJson(json, out var savedPath);
-            Assert.True(saved.IsCustom);
-            Assert.Equal("새벽 바다 등대", saved.DisplayName);
-            Assert.True(File.Exists(savedPath));
+            viewModel.ApiKeyInput = $"  {Key} ";
+            await viewModel.SaveApiKeyAsync();
+            Assert.Equal(string.Empty, viewModel.ApiKeyInput);
+            viewModel.ConceptPrompt = "  새벽 바다 등대, 짙은 남색과 노란 불빛 ";
+            viewModel.AutoGenerateBannerImages = false;
+            await viewModel.GenerateWithGeminiAsync();
+            viewModel.ValidateAndPreviewJson();
+            await viewModel.SaveAndApplyAsync();
+
+            Assert.Null(viewModel.ErrorMessage);
+            Assert.Equal("새벽 바다 등대", viewModel.PreviewName);
+            var saved = Assert.Single(themeService.CustomThemes);
+            Assert.Equal((saved.Key, "새벽 바다 등대", true), (appliedKey, saved.DisplayName, saved.IsCustom));
+            Assert.Same(saved, themeService.GetDefinitionByKey(appliedKey));
         }
         finally
         {

@@ -44,7 +44,7 @@ public class StickyNoteTests
     {
         using var db = new TestDatabase();
         var repository = db.Get<IStickyNoteRepository>();
-        using var viewModel = await OpenNoteAsync(repository);
+        using var viewModel = await OpenNoteAsync(db);
 
         viewModel.Title = "장보기";
         viewModel.Content = "우유\n계란";
@@ -60,7 +60,7 @@ public class StickyNoteTests
     {
         using var db = new TestDatabase();
         var repository = db.Get<IStickyNoteRepository>();
-        using var viewModel = await OpenNoteAsync(repository);
+        using var viewModel = await OpenNoteAsync(db);
 
         viewModel.UpdateGeometry(40.04, 60, 100, 50, @"\\.\DISPLAY2", 1.5);
         await viewModel.FlushSaveAsync();
@@ -80,7 +80,7 @@ public class StickyNoteTests
     {
         using var db = new TestDatabase();
         var repository = db.Get<IStickyNoteRepository>();
-        using var viewModel = await OpenNoteAsync(repository);
+        using var viewModel = await OpenNoteAsync(db);
         var deleteRequested = false;
         viewModel.DeleteRequested += (_, _) => deleteRequested = true;
 
@@ -92,23 +92,13 @@ public class StickyNoteTests
     }
 
     /// <summary>
-    /// Stores a note and builds its view model the way StickyNoteManager does.
+    /// Stores a note and builds its view model the way StickyNoteManager does, with the container's
+    /// privacy service.
     /// </summary>
-    private static async Task<StickyNoteViewModel> OpenNoteAsync(IStickyNoteRepository repository)
+    private static async Task<StickyNoteViewModel> OpenNoteAsync(TestDatabase db)
     {
+        var repository = db.Get<IStickyNoteRepository>();
         var note = await repository.CreateAsync(new StickyNote { Title = "메모" });
-        return new StickyNoteViewModel(note, repository, new FakePrivacyModeService());
-    }
-
-    /// <summary>
-    /// PrivacyModeService belongs to another area; the view model only reads the flag and
-    /// subscribes to the event.
-    /// </summary>
-    private sealed class FakePrivacyModeService : IPrivacyModeService
-    {
-        public bool IsPrivacyBlurEnabled => false;
-        public event EventHandler<bool>? PrivacyModeChanged { add { } remove { } }
-        public void SetPrivacyBlur(bool enabled) => throw new NotSupportedException();
-        public bool TogglePrivacyBlur() => throw new NotSupportedException();
+        return new StickyNoteViewModel(note, repository, db.Get<IPrivacyModeService>());
     }
 }
