@@ -4,7 +4,8 @@
  * FlushAndCloseAllAsync saves and closes them all at exit. The open notes are kept as view models
  * keyed by note id, so their bounds for snapping and the active count need no window; the windows
  * themselves are found through Application.Current.Windows only on the paths that show, raise or
- * close them. Every note follows the current theme's sticky palette, also when the theme changes.
+ * close them. A note opens in the current theme's sticky palette unless its colour was picked from
+ * the presets, and every open note takes the new palette when the theme changes.
  * All members are used on the UI thread.
  */
 using System.Collections.Generic;
