@@ -45,18 +45,28 @@ public sealed class SqliteConnectionFactory : IDbConnectionFactory
         _pathProvider.EnsureDirectoryExists();
 
         var connection = new SqliteConnection(_connectionString);
-        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
-        await using var pragmaCommand = connection.CreateCommand();
-        pragmaCommand.CommandText = $"""
-            PRAGMA busy_timeout = {BusyTimeoutMs};
-            PRAGMA journal_mode = WAL;
-            PRAGMA foreign_keys = ON;
-            PRAGMA synchronous = NORMAL;
-            """;
+            await using var pragmaCommand = connection.CreateCommand();
+            pragmaCommand.CommandText = $"""
+                PRAGMA busy_timeout = {BusyTimeoutMs};
+                PRAGMA journal_mode = WAL;
+                PRAGMA foreign_keys = ON;
+                PRAGMA synchronous = NORMAL;
+                """;
 
-        await pragmaCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            await pragmaCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 
-        return connection;
+            return connection;
+        }
+        catch
+        {
+            // The caller never receives a connection that failed to open or configure, so it is
+            // released here.
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 }

@@ -663,7 +663,7 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
     /// Decodes the bytes with WPF, passes the bitmap and 1600 to
     /// CustomSkinStore.NormalizeFullBackgroundBitmap, and writes the returned BitmapSource as PNG
     /// to destPath. WPF imaging objects need an STA thread, so the same work runs in one of three
-    /// places chosen below. If a step throws on the calling thread, the catch writes the raw bytes
+    /// places chosen below. If a step throws on any of them, the catch writes the raw bytes
     /// unchanged under the same .png name.
     /// </summary>
     private static void SaveNormalizedImageBytes(byte[] rawBytes, string destPath, bool isTop)
@@ -724,30 +724,44 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
             else
             {
                 // Covers the case of no application and an MTA caller, such as a thread-pool task.
-                // A temporary STA thread does the work, and Join blocks until it ends.
+                // A temporary STA thread does the work, and Join blocks until it ends. Its exception
+                // is rethrown here, so the catch below still writes the raw bytes.
+                Exception? threadEx = null;
                 var t = new System.Threading.Thread(() =>
                 {
-                    using (var ms = new MemoryStream(rawBytes))
+                    try
                     {
-                        var bitmapImage = new BitmapImage();
-                        bitmapImage.BeginInit();
-                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-                        bitmapImage.StreamSource = ms;
-                        bitmapImage.EndInit();
-                        bitmapImage.Freeze();
-
-                        BitmapSource normalized = CustomSkinStore.NormalizeFullBackgroundBitmap(bitmapImage, 1600);
-                        var encoder = new PngBitmapEncoder();
-                        encoder.Frames.Add(BitmapFrame.Create(normalized));
-                        using (var fs = File.Create(destPath))
+                        using (var ms = new MemoryStream(rawBytes))
                         {
-                            encoder.Save(fs);
+                            var bitmapImage = new BitmapImage();
+                            bitmapImage.BeginInit();
+                            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                            bitmapImage.StreamSource = ms;
+                            bitmapImage.EndInit();
+                            bitmapImage.Freeze();
+
+                            BitmapSource normalized = CustomSkinStore.NormalizeFullBackgroundBitmap(bitmapImage, 1600);
+                            var encoder = new PngBitmapEncoder();
+                            encoder.Frames.Add(BitmapFrame.Create(normalized));
+                            using (var fs = File.Create(destPath))
+                            {
+                                encoder.Save(fs);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        threadEx = ex;
                     }
                 });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 t.Join();
+
+                if (threadEx != null)
+                {
+                    throw threadEx;
+                }
             }
         }
         catch

@@ -369,6 +369,12 @@ public sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService
                 continue;
             }
 
+            // A local deletion still waiting to be pushed is kept; the next push sends it.
+            if (existing is not null && existing.SyncStatus == SyncStatus.PendingDelete)
+            {
+                continue;
+            }
+
             // Push 대기 중인 로컬 변경이 더 최신이면 덮어쓰지 않습니다.
             if (existing is not null && existing.SyncStatus == SyncStatus.PendingUpload)
             {

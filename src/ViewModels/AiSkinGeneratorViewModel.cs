@@ -539,21 +539,22 @@ public sealed partial class AiSkinGeneratorViewModel : ViewModelBase
         if (!TryGetValidatedConceptPrompt(out var concept))
             return;
 
-        // A typed key wins over the stored one. The store is read only when the input is blank.
-        var apiKey = !string.IsNullOrWhiteSpace(ApiKeyInput)
-            ? ApiKeyInput.Trim()
-            : await _secureStorage.GetSecretAsync("ai.gemini_api_key_dpapi")
-                                  .ConfigureAwait(true);
-
-        if (string.IsNullOrWhiteSpace(apiKey))
-        {
-            ErrorMessage = "Gemini API 키가 없습니다. 키를 입력하거나 '수동 JSON 적용' 탭을 이용해 주세요.";
-            return;
-        }
-
         try
         {
             IsBusy = true;
+
+            // A typed key wins over the stored one. The store is read only when the input is blank.
+            var apiKey = !string.IsNullOrWhiteSpace(ApiKeyInput)
+                ? ApiKeyInput.Trim()
+                : await _secureStorage.GetSecretAsync("ai.gemini_api_key_dpapi")
+                                      .ConfigureAwait(true);
+
+            if (string.IsNullOrWhiteSpace(apiKey))
+            {
+                ErrorMessage = "Gemini API 키가 없습니다. 키를 입력하거나 '수동 JSON 적용' 탭을 이용해 주세요.";
+                return;
+            }
+
             StatusMessage = $"Gemini ({SelectedModel})로 스킨 색상 JSON 생성 중...";
 
             var generatedJson = await _geminiService

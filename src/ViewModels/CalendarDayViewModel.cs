@@ -68,7 +68,7 @@ public sealed partial class CalendarDayViewModel : ObservableObject
         // Backward-compatible simple path with no multi-day span bars.
         var list = items.ToList();
         // Passing the same list twice with zero lanes gives the cell the full MaxVisibleItems
-        // budget.
+        // budget, less the overflow label's lane when items are hidden.
         SetItems(list, list, hiddenSpanCount: 0, occupiedSpanLanes: 0);
     }
 
@@ -98,7 +98,10 @@ public sealed partial class CalendarDayViewModel : ObservableObject
         int visibleBudget;
         if (occupiedSpanLanes <= 0)
         {
-            visibleBudget = MaxVisibleItems;
+            // The overflow label takes one of the cell's lanes when something is hidden.
+            visibleBudget = (cellList.Count > MaxVisibleItems || hiddenSpanCount > 0)
+                ? MaxVisibleItems - 1
+                : MaxVisibleItems;
         }
         else
         {

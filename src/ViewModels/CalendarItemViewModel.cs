@@ -143,6 +143,7 @@ public sealed partial class CalendarItemViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(DisplayTextWithoutLeadingIcon))]
     [NotifyPropertyChangedFor(nameof(SingleLineDisplayTextWithoutLeadingIcon))]
     [NotifyPropertyChangedFor(nameof(TimeLabel))]
+    [NotifyPropertyChangedFor(nameof(TooltipText))]
     private bool _isAllDay;
 
     [ObservableProperty]

@@ -47,6 +47,7 @@ public sealed partial class GoogleAccountViewModel : ViewModelBase
     public string ConnectionBadgeText => IsSignedIn ? "연결됨 · " + AccountEmail : "연결되지 않음";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ConnectionBadgeText))]
     private string _accountEmail = string.Empty;
 
     [ObservableProperty]

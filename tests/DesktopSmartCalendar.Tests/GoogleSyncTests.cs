@@ -4,6 +4,7 @@ using DesktopSmartCalendar.Domain.Entities;
 using DesktopSmartCalendar.Domain.Enums;
 using DesktopSmartCalendar.Services;
 using DesktopSmartCalendar.Stubs;
+using DesktopSmartCalendar.ViewModels;
 using Xunit;
 
 namespace DesktopSmartCalendar.Tests;
@@ -19,10 +20,16 @@ public class GoogleSyncTests
         var raised = new List<GoogleAccountInfo?>();
         google.Auth.AuthStateChanged += (_, account) => raised.Add(account);
 
-        var account = await google.SignInAsync();
+        var panel = new GoogleAccountViewModel(google.Auth, google.Sync, () => Month, () => Task.CompletedTask);
+        var badges = new List<string>();
+        panel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(panel.ConnectionBadgeText)) badges.Add(panel.ConnectionBadgeText); };
 
+        await panel.SignInAsync();
+
+        var account = google.Auth.CurrentAccount!;
         Assert.Equal(("user@example.com", "테스트 사용자"), (account.Email, account.DisplayName));
         Assert.Same(account, Assert.Single(raised));
+        Assert.Equal("연결됨 · user@example.com", badges[^1]);
         var restoring = google.NewAuthService();
         Assert.Equal(account, await restoring.InitializeAsync());
         // The new service holds no access token yet, so it goes through the refresh grant.
@@ -66,17 +73,23 @@ public class GoogleSyncTests
     }
 
     [Fact]
-    public async Task With_two_way_sync_off_nothing_is_pushed()
+    public async Task With_two_way_sync_off_nothing_is_pushed_and_a_pending_delete_is_kept()
     {
         using var google = new GoogleSetup();
         await google.SignInAsync();
+        var items = google.Db.Get<ICalendarItemRepository>();
+        var uploaded = await items.CreateAsync(new CalendarItem { Title = "올린 일정", StartDate = "2025-03-12" });
+        await google.Sync.SyncAsync(Month);
         await google.Sync.SetBidirectionalEnabledAsync(false);
-        var local = await google.Db.Get<ICalendarItemRepository>().CreateAsync(new CalendarItem { Title = "로컬 일정", StartDate = "2025-03-10" });
+        var local = await items.CreateAsync(new CalendarItem { Title = "로컬 일정", StartDate = "2025-03-10" });
+        await items.SoftDeleteAsync(uploaded.Id);
 
         await google.Sync.SyncAsync(Month);
 
-        Assert.Empty(google.Server.Events);
-        Assert.Equal(SyncStatus.PendingUpload, (await google.Db.Get<ICalendarItemRepository>().GetByIdAsync(local.Id))!.SyncStatus);
+        Assert.DoesNotContain(google.Server.Events, e => (string?)e["summary"] == "로컬 일정");
+        Assert.Equal(SyncStatus.PendingUpload, (await items.GetByIdAsync(local.Id))!.SyncStatus);
+        var deleted = (await items.GetByIdAsync(uploaded.Id, includeDeleted: true))!;
+        Assert.Equal((true, SyncStatus.PendingDelete), (deleted.IsDeleted, deleted.SyncStatus));
     }
 
     [Fact]
