@@ -25,7 +25,7 @@ using System.Windows.Threading;
 
 namespace DesktopSmartCalendar;
 
-/// <summary>현재 WPF 데스크톱 맥락 로컬 프로그램(TASK_LIST_002, System Tray TASK_HOTKEY_FIX_001).</summary>
+/// <summary>현재 WPF 데스크톱 맥락 로컬 프로그램(System Tray).</summary>
 public partial class App : Application
 {
     /// <summary>
@@ -83,7 +83,7 @@ public partial class App : Application
             }
 
             // The Core and Views registrations together give the real user database path, unlike
-            // the preview path, which passes an override URL.
+            // the preview path, which passes an override path.
             var services = new ServiceCollection();
             services.AddDesktopSmartCalendarCore().AddDesktopSmartCalendarViews();
             _serviceProvider = services.BuildServiceProvider();
@@ -371,23 +371,23 @@ public partial class App : Application
         Shutdown(0);
     }
 
-    /// <summary>사용자 퀄리티 승인 검증(TASK_VISUAL_POLISH_002/003/004) 및 메모 본문 프로(TASK_MEMO_CONTENT_PRO_001/002) — 캘린더(다크/라이트), 포스트잇, 퀵에디터(매끄러운 안티앨리어싱 보류지), 퀵 에디터의 본문/내용 펼치기, 월간달력 본문 2줄, 프린트 미리보기(A4 가로 및 고해상도)의 실제 픽셀 스냅샷을 실제 SQLite 영속 계층 위에서 렌더링하여 PNG 로 저장합니다(검증 전용 인수).</summary>
+    /// <summary>사용자 퀄리티 승인 검증 및 메모 본문 프로 — 캘린더(다크/라이트), 포스트잇, 퀵에디터(매끄러운 안티앨리어싱 보류지), 퀵 에디터의 본문/내용 펼치기, 월간달력 본문 2줄, 프린트 미리보기(A4 가로 및 고해상도)의 실제 픽셀 스냅샷을 실제 SQLite 영속 계층 위에서 렌더링하여 PNG 로 저장합니다(검증 전용 인수).</summary>
     private static async Task RunCapturePreviewAsync(string outputDir)
     {
         // The output folder is created if missing; this has no effect if it already exists.
         Directory.CreateDirectory(outputDir);
 
-        // 검증 전용 임시 SQLite — 실제 사용자 DB(%APPDATA%)를 기본값으로 여는 DI 경로를 건드리지 않도록 리포지토리·서비스 전부를 이 URL 로 주입한다.
+        // 검증 전용 임시 SQLite — 실제 사용자 DB(%LOCALAPPDATA%)를 기본값으로 여는 DI 경로를 건드리지 않도록 리포지토리·서비스 전부를 이 경로로 주입한다.
         string tempDbDir = Path.Combine(Path.GetTempPath(), "DesktopSmartCalendar_Preview", Guid.NewGuid().ToString("N"));
         // The "N" format gives 32 hex digits with no dashes, so every run gets its own database
         // folder under the temp path. The finally block deletes that folder.
-        string tempDbUrl = Path.Combine(tempDbDir, "preview.db");
+        string tempDbPath = Path.Combine(tempDbDir, "preview.db");
         try
         {
             var services = new ServiceCollection();
-            // The override URL makes every repository and service in this local container use the
+            // The override path makes every repository and service in this local container use the
             // temporary file.
-            services.AddDesktopSmartCalendarCore(customDatabasePath: tempDbUrl);
+            services.AddDesktopSmartCalendarCore(customDatabasePath: tempDbPath);
 
             // This provider lives only inside this method and is disposed when the try block ends.
             // It is separate from _serviceProvider.
@@ -602,7 +602,7 @@ public partial class App : Application
             await Task.Delay(150);
             SaveWindowSnapshot(quickWindow, Path.Combine(outputDir, "ux_quick_editor_important.png"));
 
-            // [TASK_CALENDAR_PRINT_002] 월별 캘린더 인쇄 미리보기 — PrintDialog/PageMediaSize 없이 가상 A4 가로(297x210mm, 1122.52x793.7dip @96dpi) FrameworkElement 만 직접 구성·렌더합니다.
+            // 월별 캘린더 인쇄 미리보기 — PrintDialog/PageMediaSize 없이 가상 A4 가로(297x210mm, 1122.52x793.7dip @96dpi) FrameworkElement 만 직접 구성·렌더합니다.
             // 스냅샷 1회에 "실제 물리 프린터 출력"이 유발되지 않도록 WPF Measure/Arrange/UpdateLayout 경로만 사용합니다. 일반 화면 보기(150dpi) + 고해상도 영수증/보고서(300dpi) 이중 캡처.
             FrameworkElement printPreview = printService.BuildPrintableVisual(mainVm.BuildPrintModel(), pageWidth: 1122.52, pageHeight: 793.7);
             // The element is not placed in any window, so Measure and Arrange must be called by
@@ -624,7 +624,7 @@ public partial class App : Application
                 dpi: 300.0);
 
             // =====================================================================
-            // [TASK_AI_SKIN_ACCURACY_002] AI 스킨 자동 저장, 액티브 스킨/투명도 즉시 반영, 물리 폴더 열기 및 플레이스홀더 미리보기 검증
+            // AI 스킨 자동 저장, 액티브 스킨/투명도 즉시 반영, 물리 폴더 열기 및 플레이스홀더 미리보기 검증
             // =====================================================================
             string tempSkinsDir = Path.Combine(tempDbDir, "Skins");
             // The skin store is rooted under the temporary database folder, so the saved JSON and
@@ -710,7 +710,7 @@ public partial class App : Application
             await Task.Delay(180);
             SaveWindowSnapshot(mainWindow, Path.Combine(outputDir, "ux_custom_skin_calendar.png"));
 
-            // [TASK_UI_UX_PACKAGE_002] 라이트모드 커스텀 스킨 + 상하단 꾸미기 띠 + 앱 배경 막대 테마 색 전환 검증 픽셀 스냅샷 (전체 배경 커스텀 골드/크림 라이트 스킨)
+            // 라이트모드 커스텀 스킨 + 상하단 꾸미기 띠 + 앱 배경 막대 테마 색 전환 검증 픽셀 스냅샷 (전체 배경 커스텀 골드/크림 라이트 스킨)
             CreateSampleFullBackgroundPng(Path.Combine(tempSkinStore.SkinsImagesDirectoryPath, "cheese-cat-bg.png"));
             string sampleLightSkinJson = """
             {
@@ -864,7 +864,7 @@ public partial class App : Application
             googleWin.Close();
 
             // 전역 테마를 기본 다크 글래스로 되돌립니다.
-            previewThemeService.ApplyTheme(AppThemeId.DarkGlass, "#4D8EFF", 0.82);
+            previewThemeService.ApplyTheme(AppThemeId.DarkGlass, "#4D8EFF", MainViewModel.DefaultCalendarOpacity);
 
             // Teardown mirrors the exit path: the host detaches and is disposed before the main
             // window closes.
@@ -940,7 +940,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// [TASK_CALENDAR_PRINT_002] DIP(96dpi 기준) 단위의 WPF FrameworkElement 를 가상 A4 가로(297x210mm → 약 1122x794 DIP) 픽셀로 그대로 결합·저장합니다.
+    /// DIP(96dpi 기준) 단위의 WPF FrameworkElement 를 가상 A4 가로(297x210mm → 약 1122x794 DIP) 픽셀로 그대로 결합·저장합니다.
     /// 창 핸들 없이 Measure/Arrange/UpdateLayout/RenderTargetBitmap 만 사용하므로 실제 인쇄(물리 프린터 출력) 없이 스냅샷을 뜹니다.
     /// </summary>
     private static void SaveFrameworkElementSnapshot(FrameworkElement element, double dipWidth, double dipHeight, string filePath, double dpi = 96.0)
@@ -962,7 +962,7 @@ public partial class App : Application
         encoder.Save(stream);
     }
 
-    /// <summary>[TASK_UI_UX_PACKAGE_002] 전체 배경 커스텀 스킨 렌더링 검증을 위해 따뜻한 치즈 가루 톤의 가벼운 샘플 PNG(1200x900)를 생성합니다.</summary>
+    /// <summary>전체 배경 커스텀 스킨 렌더링 검증을 위해 따뜻한 치즈 가루 톤의 가벼운 샘플 PNG(1200x900)를 생성합니다.</summary>
     private static void CreateSampleFullBackgroundPng(string filePath)
     {
         // The background is a fixed 1200×900 canvas at 96 dpi, drawn into a DrawingVisual and
@@ -1019,7 +1019,7 @@ public partial class App : Application
         encoder.Save(stream);
     }
 
-    /// <summary>[TASK_AI_SKIN_RESPONSIVE_DECO_001] 상하단 꾸미기 띠 렌더링 검증을 위해 꽃잎 패턴의 가벼운 샘플 상단/하단 PNG(1200x72)를 각각 생성합니다.</summary>
+    /// <summary>상하단 꾸미기 띠 렌더링 검증을 위해 꽃잎 패턴의 가벼운 샘플 상단/하단 PNG(1200x72)를 각각 생성합니다.</summary>
     private static void CreateSampleDecorativeBannerPng(string filePath, bool isTop)
     {
         // The banner is 1200×72. The same helper makes both the top and the bottom image,
