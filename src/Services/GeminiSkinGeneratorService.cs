@@ -727,7 +727,7 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
                 // A temporary STA thread does the work, and Join blocks until it ends. Its exception
                 // is rethrown here, so the catch below still writes the raw bytes.
                 Exception? threadEx = null;
-                var t = new System.Threading.Thread(() =>
+                var thread = new System.Threading.Thread(() =>
                 {
                     try
                     {
@@ -754,9 +754,9 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
                         threadEx = ex;
                     }
                 });
-                t.SetApartmentState(ApartmentState.STA);
-                t.Start();
-                t.Join();
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                thread.Join();
 
                 if (threadEx != null)
                 {
@@ -826,9 +826,9 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
                 var waveBrush = new SolidColorBrush(Color.FromArgb(88, accentColor.R, accentColor.G, accentColor.B));
                 dc.DrawGeometry(waveBrush, null, wavePath);
 
-                var dotBrush1 = new SolidColorBrush(Color.FromArgb(120, accentColor.R, accentColor.G, accentColor.B));
-                var dotBrush2 = new SolidColorBrush(Color.FromArgb(90, sundayColor.R, sundayColor.G, sundayColor.B));
-                var dotBrush3 = new SolidColorBrush(Color.FromArgb(85, stickyColor.R, stickyColor.G, stickyColor.B));
+                var accentDotBrush = new SolidColorBrush(Color.FromArgb(120, accentColor.R, accentColor.G, accentColor.B));
+                var sundayDotBrush = new SolidColorBrush(Color.FromArgb(90, sundayColor.R, sundayColor.G, sundayColor.B));
+                var stickyDotBrush = new SolidColorBrush(Color.FromArgb(85, stickyColor.R, stickyColor.G, stickyColor.B));
 
                 // The seed adds 17 or 83 to the Id's hash, so top and bottom banners get different
                 // dot layouts. string.GetHashCode is randomized per process in .NET, so the layout
@@ -842,7 +842,7 @@ Windows WPF 바탕화면 스마트 캘린더용 스킨 JSON을 만들어 주세�
                     double x = random.Next(18, 1182);
                     double y = random.Next(8, 68);
                     double r = random.Next(5, 16);
-                    SolidColorBrush brush = i % 3 == 0 ? dotBrush1 : (i % 3 == 1 ? dotBrush2 : dotBrush3);
+                    SolidColorBrush brush = i % 3 == 0 ? accentDotBrush : (i % 3 == 1 ? sundayDotBrush : stickyDotBrush);
                     dc.DrawEllipse(brush, null, new System.Windows.Point(x, y), r, r * (0.65 + random.NextDouble() * 0.35));
                 }
 
