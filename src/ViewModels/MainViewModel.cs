@@ -497,10 +497,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         {
             // Only the month currently on screen is synced, identified by its first day.
             var month = new DateOnly(CurrentYear, CurrentMonth, 1);
-            var changed = await _googleCalendarSyncService.SyncAsync(month).ConfigureAwait(true);
+            var syncResult = await _googleCalendarSyncService.SyncAsync(month).ConfigureAwait(true);
             // The grid is reloaded only when the sync reports local changes; if a load is already
             // running the reload is dropped by LoadMonthAsync's busy guard.
-            if (changed.HasLocalDataChanges)
+            if (syncResult.HasLocalDataChanges)
             {
                 await LoadMonthAsync(CurrentYear, CurrentMonth).ConfigureAwait(true);
             }
@@ -696,8 +696,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         await _stickyNoteManager.CreateNewNoteAsync().ConfigureAwait(true);
         // The count is read back from the repository after creation rather than incremented
         // locally.
-        var count = await _stickyNoteRepository.CountActiveAsync().ConfigureAwait(true);
-        ActiveStickyNoteCount = count;
+        ActiveStickyNoteCount = await _stickyNoteRepository.CountActiveAsync().ConfigureAwait(true);
         UpdateStatusMessage();
     }
 
@@ -800,7 +799,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 var weekStart = gridStart.AddDays(row * 7);
                 var weekVm = new CalendarWeekViewModel(weekStart);
 
-                var spanLayout = WeekSpanLayoutCalculator.ComputeWeekSpans(weekStart, monthItems, 3);
+                var spanLayout = WeekSpanLayoutCalculator.ComputeWeekSpans(weekStart, monthItems, WeekSpanLayoutCalculator.DefaultMaxVisibleLanes);
                 weekVm.SetSpanBars(spanLayout.VisibleSegments.Select(seg => new WeekSpanBarViewModel(seg)), spanLayout.VisibleLaneCount);
 
                 // Ids of every item the calculator laid out as a segment in this week, visible or
@@ -855,8 +854,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             MonthItemCount = monthItems.Count;
             // The sticky note count is refreshed on every load so the status line matches the
             // repository.
-            var activeNoteCount = await _stickyNoteRepository.CountActiveAsync().ConfigureAwait(true);
-            ActiveStickyNoteCount = activeNoteCount;
+            ActiveStickyNoteCount = await _stickyNoteRepository.CountActiveAsync().ConfigureAwait(true);
             UpdateStatusMessage();
         }
         finally
