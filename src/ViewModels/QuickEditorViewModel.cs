@@ -455,8 +455,7 @@ public sealed partial class QuickEditorViewModel : ViewModelBase
             return string.Empty;
         }
 
-        var cluster = enumerator.GetTextElement();
-        return cluster; // 추가 조각(변형 선택자, ZWJ 결합 등)은 grapheme cluster로 묶이므로 이 클러스터 전체를 아이콘으로 저장한다.
+        return enumerator.GetTextElement(); // 추가 조각(변형 선택자, ZWJ 결합 등)은 grapheme cluster로 묶이므로 이 클러스터 전체를 아이콘으로 저장한다.
     }
 
     partial void OnSelectedItemTypeChanged(CalendarItemType value)

@@ -86,12 +86,11 @@ public partial class AiSkinGeneratorWindow : Window
 		openFileDialog.Title = "메인 달력 전체 배경 이미지 선택 (4:3 · 16:9 권장)";
 		openFileDialog.Filter = "이미지 파일 (*.png;*.jpg;*.jpeg;*.webp;*.bmp)|*.png;*.jpg;*.jpeg;*.webp;*.bmp";
 		openFileDialog.CheckFileExists = true;
-		OpenFileDialog openFileDialog2 = openFileDialog;
 		// ShowDialog returns bool?, and only an explicit true (a file was chosen) imports;
 		// cancelling does nothing.
-		if (openFileDialog2.ShowDialog(this) == true)
+		if (openFileDialog.ShowDialog(this) == true)
 		{
-			ViewModel.ImportAndAssignFullBackgroundImage(openFileDialog2.FileName);
+			ViewModel.ImportAndAssignFullBackgroundImage(openFileDialog.FileName);
 		}
 	}
 
@@ -160,10 +159,9 @@ public partial class AiSkinGeneratorWindow : Window
 		openFileDialog.Title = (isTop ? "메인 달력 상단 장식 이미지 선택" : "메인 달력 하단 장식 이미지 선택");
 		openFileDialog.Filter = "이미지 파일 (*.png;*.jpg;*.jpeg;*.webp;*.bmp)|*.png;*.jpg;*.jpeg;*.webp;*.bmp";
 		openFileDialog.CheckFileExists = true;
-		OpenFileDialog openFileDialog2 = openFileDialog;
-		if (openFileDialog2.ShowDialog(this) == true)
+		if (openFileDialog.ShowDialog(this) == true)
 		{
-			ViewModel.ImportAndAssignImage(openFileDialog2.FileName, isTop);
+			ViewModel.ImportAndAssignImage(openFileDialog.FileName, isTop);
 		}
 	}
 
