@@ -104,8 +104,8 @@ public partial class StickyNoteWindow : Window
         {
             // MinHeight is lowered before Height is set, because a Height of 36 would otherwise be
             // clamped by the earlier 160 minimum.
-            MinHeight = 36;
-            Height = 36;
+            MinHeight = StickyNoteViewModel.RolledUpHeight;
+            Height = StickyNoteViewModel.RolledUpHeight;
             ResizeMode = ResizeMode.NoResize;
             return;
         }
