@@ -130,11 +130,11 @@ public sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService
             return LastSyncedAtUtc;
         }
 
-        var cached = await _settingRepository.GetAsync(LastSyncedSettingKey, cancellationToken).ConfigureAwait(false);
+        var stored = await _settingRepository.GetAsync(LastSyncedSettingKey, cancellationToken).ConfigureAwait(false);
         // RoundtripKind keeps the offset written by the "O" format, so "...+00:00" comes back as
         // UTC.
         if (DateTimeOffset.TryParse(
-                cached,
+                stored,
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.RoundtripKind,
                 out var parsed))
@@ -422,8 +422,8 @@ public sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService
 
         // EndDate is used only when it parses and is not before the start; otherwise the event
         // ends on its start day.
-        var end = !string.IsNullOrWhiteSpace(item.EndDate) && DateOnly.TryParseExact(item.EndDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var e2) && e2 >= start
-            ? e2
+        var end = !string.IsNullOrWhiteSpace(item.EndDate) && DateOnly.TryParseExact(item.EndDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedEnd) && parsedEnd >= start
+            ? parsedEnd
             : start;
 
         object startObj;
@@ -516,13 +516,13 @@ public sealed class GoogleCalendarSyncService : IGoogleCalendarSyncService
             isAllDay = true;
             startDate = dateEl.GetString()!;
             if (ev.TryGetProperty("end", out var endEl) && endEl.TryGetProperty("date", out var endDateEl) &&
-                DateOnly.TryParseExact(startDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var sOnly) &&
-                DateOnly.TryParseExact(endDateEl.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var eOnly))
+                DateOnly.TryParseExact(startDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var startOnly) &&
+                DateOnly.TryParseExact(endDateEl.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var endOnly))
             {
                 // Example: start D and end D+1 give an actual end of D, which is not later than
                 // the start, so EndDate stays null; end D+3 gives EndDate D+2.
-                var actualEndOnly = eOnly.AddDays(-1); // Google end 는 배타적: 실제 종료 = end - 1
-                if (actualEndOnly > sOnly)
+                var actualEndOnly = endOnly.AddDays(-1); // Google end 는 배타적: 실제 종료 = end - 1
+                if (actualEndOnly > startOnly)
                 {
                     endDate = actualEndOnly.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
